@@ -25,7 +25,7 @@ namespace TorlaVan.Services
 
             _httpClient = new HttpClient(handler)
             {
-                BaseAddress = new Uri(BaseUrl),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("TORLAVAN_API_URL") ?? BaseUrl),
                 Timeout = TimeSpan.FromSeconds(15)
             };
             _httpClient.DefaultRequestHeaders.Add("User-Agent", "TorlaVan-DesktopClient/1.0");

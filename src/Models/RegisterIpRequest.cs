@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace TorlaVan.Models
+{
+    public class RegisterIpRequest
+    {
+        [JsonPropertyName("token")]
+        public string Token { get; set; }
+    }
+}
