@@ -29,6 +29,8 @@ object SignIn(string username)
 
 IResult Refused(string detail) => Results.Json(new { detail }, statusCode: 401);
 
+IResult BadSession() => Refused("نشست نامعتبر است یا منقضی شده است.");
+
 app.MapPost("/api/user/login", (Credentials body) =>
 {
     var user = FindUser(body.Username, "username", "email");
@@ -39,13 +41,13 @@ app.MapPost("/api/user/login", (Credentials body) =>
 
 app.MapGet("/api/user/profile", (string? token) => token != null && tokens.ContainsKey(token)
     ? Results.Json(new { status = "success", plan_tier = "free", plan_expires_at = DateTimeOffset.UtcNow.AddDays(-1).ToString("o") })
-    : Refused("نشست نامعتبر است یا منقضی شده است."));
+    : BadSession());
 
 app.MapPost("/api/user/register-ip", (TokenBody body, HttpContext http) =>
 {
     if (body.Token == null || !tokens.TryGetValue(body.Token, out var username))
     {
-        return Refused("نشست نامعتبر است یا منقضی شده است.");
+        return BadSession();
     }
     var address = http.Connection.RemoteIpAddress?.ToString() ?? "نامشخص";
     registeredIps[username] = address;
@@ -78,10 +80,14 @@ app.MapGet("/auth/google/callback", (string? state, string? email) =>
         return Results.Text("نشست ورود با گوگل یافت نشد.", statusCode: 400);
     }
     var user = FindUser(email, "email");
-    googleStates[state] = user != null
-        ? SignIn((string)user["username"]!)
-        : new { status = "error", message = "این حساب گوگل در TorlaVan ثبت نشده است." };
-    return Results.Text(user != null ? "ورود انجام شد؛ به برنامه بازگردید." : "این حساب گوگل در TorlaVan ثبت نشده است.");
+    if (user == null)
+    {
+        const string unknownAccount = "این حساب گوگل در TorlaVan ثبت نشده است.";
+        googleStates[state] = new { status = "error", message = unknownAccount };
+        return Results.Text(unknownAccount);
+    }
+    googleStates[state] = SignIn((string)user["username"]!);
+    return Results.Text("ورود انجام شد؛ به برنامه بازگردید.");
 });
 
 app.Run();
