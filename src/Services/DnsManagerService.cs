@@ -151,12 +151,18 @@ namespace TorlaVan.Services
             var activeNics = GetActiveNetworkInterfaces();
             if (activeNics.Count == 0)
             {
-                await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"Ethernet\" source=dhcp");
-                await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"Wi-Fi\" source=dhcp");
+                var ethernetRes = await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"Ethernet\" source=dhcp");
+                var wifiRes = await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"Wi-Fi\" source=dhcp");
                 await FlushDnsAsync();
+                if (ethernetRes.ExitCode != 0 && wifiRes.ExitCode != 0)
+                {
+                    return (false, $"خطا در بازگردانی DNS: {wifiRes.Output}. مطمئن شوید برنامه با دسترسی Administrator اجرا شده است.");
+                }
                 return (true, "تنظیمات دی‌ان‌اس به حالت خودکار (DHCP) بازگردانده شد.");
             }
 
+            bool anyFailed = false;
+            string lastError = "";
             foreach (var nic in activeNics)
             {
                 if (!IsSafeArgument(nic.Name))
@@ -165,12 +171,21 @@ namespace TorlaVan.Services
                 }
                 try
                 {
-                    await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"{nic.Name}\" source=dhcp");
+                    var resetRes = await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"{nic.Name}\" source=dhcp");
+                    if (resetRes.ExitCode != 0)
+                    {
+                        anyFailed = true;
+                        lastError = resetRes.Output;
+                    }
                 }
                 catch { }
             }
 
             await FlushDnsAsync();
+            if (anyFailed)
+            {
+                return (false, $"خطا در بازگردانی DNS: {lastError}. مطمئن شوید برنامه با دسترسی Administrator اجرا شده است.");
+            }
             return (true, "تنظیمات دی‌ان‌اس با موفقیت به حالت پیش‌فرض و خودکار (DHCP) بازگشت.");
         }
 

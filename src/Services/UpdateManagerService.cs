@@ -144,6 +144,7 @@ namespace TorlaVan.Services
                 int currentPid = Environment.ProcessId;
 
                 string batchContent = $@"@echo off
+chcp 65001 >nul
 setlocal
 :wait_process
 tasklist /fi ""PID eq {currentPid}"" 2>nul | find ""{currentPid}"" >nul
@@ -159,7 +160,7 @@ start """" ""{mainExePath}""
 del ""%~f0"" >nul 2>&1
 ";
 
-                File.WriteAllText(batchPath, batchContent, System.Text.Encoding.ASCII);
+                File.WriteAllText(batchPath, batchContent, new System.Text.UTF8Encoding(false));
 
                 var psi = new ProcessStartInfo
                 {

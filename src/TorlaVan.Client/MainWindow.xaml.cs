@@ -674,6 +674,10 @@ namespace TorlaVan
                 {
                     // DISCONNECT SEQUENCE
                     var (success, message) = await _dnsService.ResetDnsToDhcpAsync();
+                    if (!success)
+                    {
+                        ShowModal("خطا در بازگردانی DNS", message, "متوجه شدم", type: ModalType.Error);
+                    }
 
                     // Finalize to absolute clean disconnected state and update ping indicator latency back to normal
                     SetConnectionUiState(false);
@@ -1082,10 +1086,9 @@ namespace TorlaVan
                     "خروج از برنامه",
                     "آیا برای بستن و خروج از برنامه اطمینان دارید؟",
                     "خروج از برنامه",
-                    async () =>
+                    () =>
                     {
                         _isExitingConfirmed = true;
-                        try { await _dnsService.ResetDnsToDhcpAsync(); } catch { }
                         System.Windows.Application.Current.Shutdown();
                     },
                     "انصراف",

@@ -69,6 +69,7 @@ namespace TorlaVan
 
             try
             {
+                if (!new DnsManagerService().IsTorlaVanActive()) return;
                 DnsManagerService.ResetDnsToDhcpFastSync();
             }
             catch (Exception)

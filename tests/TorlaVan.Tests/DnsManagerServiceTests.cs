@@ -88,6 +88,19 @@ namespace TorlaVan.Tests
         }
 
         [Fact]
+        public async Task DisconnectReportsAResetThatFails()
+        {
+            await _dns.SetTorlaVanAsync();
+            Environment.SetEnvironmentVariable("PATH", Path.GetTempPath()); // netsh can no longer be run
+
+            var (success, message) = await _dns.ResetDnsToDhcpAsync();
+
+            Assert.False(success);
+            Assert.StartsWith("خطا در بازگردانی DNS: ", message);
+            AssertEveryActiveAdapterUsesTorlaVan();
+        }
+
+        [Fact]
         public async Task ExitCleanupPutsTheAdaptersBackOnDhcp()
         {
             await _dns.SetTorlaVanAsync();
