@@ -1,5 +1,3 @@
-using TorlaVan.Models;
-
 namespace TorlaVan.Models
 {
     public class AppSettings

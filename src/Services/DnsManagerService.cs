@@ -30,7 +30,7 @@ namespace TorlaVan.Services
                             var ipProps = nic.GetIPProperties();
                             if (ipProps.GetIPv4Properties() != null)
                             {
-                                bool hasGateway = ipProps.GatewayAddresses.Where(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.ToString().Equals("0.0.0.0")).ToList().Any();
+                                bool hasGateway = ipProps.GatewayAddresses.Where(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.ToString().Equals("0.0.0.0")).Any();
                                 if (hasGateway)
                                 {
                                     activeNics.Add(nic);
@@ -48,7 +48,7 @@ namespace TorlaVan.Services
                             nic.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
                             nic.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
                         {
-                            bool hasGateway = nic.GetIPProperties().GatewayAddresses.Where(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToList().Any();
+                            bool hasGateway = nic.GetIPProperties().GatewayAddresses.Where(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Any();
                             if (hasGateway)
                             {
                                 activeNics.Add(nic);

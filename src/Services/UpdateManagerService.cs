@@ -49,8 +49,7 @@ namespace TorlaVan.Services
             string cleanVersion = serverVersionStr.Trim().TrimStart('v', 'V');
             if (Version.TryParse(cleanVersion, out var serverV))
             {
-                var current = CurrentVersion;
-                return serverV > current;
+                return serverV > CurrentVersion;
             }
 
             // پشتیبانی از فرمت v1 یا v2

@@ -91,7 +91,7 @@ namespace TorlaVan
                 else
                 {
                     // Default plan display if there is no cache (e.g. previous version session)
-                    ApplyProfileToUi(new ProfileResponse { }, _settings.Username ?? "کاربر گرامی");
+                    ApplyProfileToUi(new ProfileResponse(), _settings.Username ?? "کاربر گرامی");
                 }
                 
                 ShowDashboard();
