@@ -60,8 +60,8 @@ namespace TorlaVan.Services
                     else
                     {
                         // Success status code but invalid credentials inside JSON body
-                        var dbError = loginResp?.Message ?? loginResp?.Detail ?? "نام کاربری یا کلمه عبور نادرست است.";
-                        return (false, loginResp, dbError);
+                        var errorMsg = loginResp?.Message ?? loginResp?.Detail ?? "نام کاربری یا کلمه عبور نادرست است.";
+                        return (false, loginResp, errorMsg);
                     }
                 }
                 else

@@ -22,10 +22,10 @@ namespace TorlaVan.Services
                         nic.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
                         nic.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
                     {
-                        var name = nic.Description.ToLowerInvariant();
-                        if (!name.Contains("virtual") && !name.Contains("pseudo") && !name.Contains("vpn") && 
-                            !name.Contains("hyper-v") && !name.Contains("vmware") && !name.Contains("tap-windows") &&
-                            !name.Contains("wsl") && !name.Contains("npcap"))
+                        var description = nic.Description.ToLowerInvariant();
+                        if (!description.Contains("virtual") && !description.Contains("pseudo") && !description.Contains("vpn") && 
+                            !description.Contains("hyper-v") && !description.Contains("vmware") && !description.Contains("tap-windows") &&
+                            !description.Contains("wsl") && !description.Contains("npcap"))
                         {
                             var ipProps = nic.GetIPProperties();
                             if (ipProps.GetIPv4Properties() != null)

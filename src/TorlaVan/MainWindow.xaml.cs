@@ -455,10 +455,10 @@ namespace TorlaVan
                 {
                     await Task.Delay(2000);
 
-                    var (pollSuccess, isSuccess, token, username, message) = await _apiService.PollGoogleAuthAsync(stateKey);
-                    if (pollSuccess)
+                    var (completed, success, token, username, message) = await _apiService.PollGoogleAuthAsync(stateKey);
+                    if (completed)
                     {
-                        if (isSuccess && !string.IsNullOrEmpty(token))
+                        if (success && !string.IsNullOrEmpty(token))
                         {
                             // Success! Save credentials and navigate to dashboard
                             _settings.Token = token;
