@@ -522,28 +522,28 @@ namespace TorlaVan
                 case ModalType.Warning:
                     ModalIconBorder.BorderBrush = BrushAccentYellow;
                     ModalIconBorder.Background = BrushAccentYellowGlow;
-                    ModalIconShadow.Color = Color.FromRgb(255, 179, 0);
+                    ModalIconShadow.Color = BrushAccentYellow.Color;
                     ModalIconPath.Fill = BrushAccentYellow;
                     ModalIconPath.Data = System.Windows.Media.Geometry.Parse("M1 21h22L12 2 1 21zm12-3h-2v-2h2v2zm0-4h-2v-4h2v4z");
                     break;
                 case ModalType.Question:
                     ModalIconBorder.BorderBrush = BrushAccentRed;
                     ModalIconBorder.Background = BrushAccentRedGlow;
-                    ModalIconShadow.Color = Color.FromRgb(255, 59, 92);
+                    ModalIconShadow.Color = BrushAccentRed.Color;
                     ModalIconPath.Fill = BrushAccentRed;
                     ModalIconPath.Data = System.Windows.Media.Geometry.Parse("M17 7l-1.41 1.41L18.17 11H8v2h10.17l-2.58 2.58L17 17l5-5zM4 5h8V3H4c-1.1 0-2 .9-2 2v14c0 1.1.9 2 2 2h8v-2H4V5z");
                     break;
                 case ModalType.Error:
                     ModalIconBorder.BorderBrush = BrushAccentRed;
                     ModalIconBorder.Background = BrushAccentRedGlow;
-                    ModalIconShadow.Color = Color.FromRgb(255, 59, 92);
+                    ModalIconShadow.Color = BrushAccentRed.Color;
                     ModalIconPath.Fill = BrushAccentRed;
                     ModalIconPath.Data = System.Windows.Media.Geometry.Parse("M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm1 15h-2v-2h2v2zm0-4h-2V7h2v6z");
                     break;
                 case ModalType.Info:
                     ModalIconBorder.BorderBrush = BrushAccentRed;
                     ModalIconBorder.Background = BrushAccentRedGlow;
-                    ModalIconShadow.Color = Color.FromRgb(255, 59, 92);
+                    ModalIconShadow.Color = BrushAccentRed.Color;
                     ModalIconPath.Fill = BrushAccentRed;
                     ModalIconPath.Data = System.Windows.Media.Geometry.Parse("M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm1 15h-2v-6h2v6zm0-8h-2V7h2v2z");
                     break;
@@ -749,7 +749,7 @@ namespace TorlaVan
                 ambientGlow.Fill = new SolidColorBrush(Color.FromArgb(50, 255, 179, 0)); // Gold Glow
                 if (ambientGlow.Effect is DropShadowEffect ambientGlowShadow) 
                 { 
-                    ambientGlowShadow.Color = Color.FromRgb(255, 179, 0); 
+                    ambientGlowShadow.Color = BrushAccentYellow.Color; 
                     ambientGlowShadow.Opacity = 0.55; 
                     ambientGlowShadow.BlurRadius = 45.0; 
                 }
@@ -785,7 +785,7 @@ namespace TorlaVan
             
             if (BtnConnect.Template.FindName("IconGlow", BtnConnect) is DropShadowEffect iconGlow) 
             { 
-                iconGlow.Color = Color.FromRgb(255, 179, 0); 
+                iconGlow.Color = BrushAccentYellow.Color; 
                 iconGlow.Opacity = 0.7; 
             }
             
@@ -825,7 +825,7 @@ namespace TorlaVan
                     ambientGlow.Fill = new SolidColorBrush(Color.FromArgb(60, 0, 230, 118));
                     if (ambientGlow.Effect is DropShadowEffect ambientGlowShadow) 
                     { 
-                        ambientGlowShadow.Color = Color.FromRgb(0, 230, 118); 
+                        ambientGlowShadow.Color = BrushAccentGreen.Color; 
                         ambientGlowShadow.Opacity = 0.55; 
                         ambientGlowShadow.BlurRadius = 50.0; 
                     }
@@ -838,7 +838,7 @@ namespace TorlaVan
                     
                     if (BtnConnect.Template.FindName("InnerDisc", BtnConnect) is Border innerDisc) 
                     { 
-                        innerDisc.BorderBrush = new LinearGradientBrush(Color.FromRgb(0, 230, 118), Color.FromRgb(0, 80, 40), new System.Windows.Point(0, 0), new System.Windows.Point(0, 1)); 
+                        innerDisc.BorderBrush = new LinearGradientBrush(BrushAccentGreen.Color, Color.FromRgb(0, 80, 40), new System.Windows.Point(0, 0), new System.Windows.Point(0, 1)); 
                         innerDisc.Background = new LinearGradientBrush(Color.FromRgb(10, 46, 24), Color.FromRgb(4, 20, 10), new System.Windows.Point(0, 0), new System.Windows.Point(0, 1)); 
                     }
                     
@@ -850,7 +850,7 @@ namespace TorlaVan
                     
                     if (BtnConnect.Template.FindName("IconGlow", BtnConnect) is DropShadowEffect iconGlow) 
                     { 
-                        iconGlow.Color = Color.FromRgb(0, 230, 118); 
+                        iconGlow.Color = BrushAccentGreen.Color; 
                         iconGlow.Opacity = 0.8; 
                     }
                     
@@ -900,7 +900,7 @@ namespace TorlaVan
                     ambientGlow.Fill = new SolidColorBrush(Color.FromArgb(45, 255, 59, 92));
                     if (ambientGlow.Effect is DropShadowEffect ambientGlowShadow) 
                     { 
-                        ambientGlowShadow.Color = Color.FromRgb(255, 59, 92); 
+                        ambientGlowShadow.Color = BrushAccentRed.Color; 
                         ambientGlowShadow.Opacity = 0.45; 
                         ambientGlowShadow.BlurRadius = 45.0; 
                     }
@@ -925,7 +925,7 @@ namespace TorlaVan
                     
                     if (BtnConnect.Template.FindName("IconGlow", BtnConnect) is DropShadowEffect iconGlow) 
                     { 
-                        iconGlow.Color = Color.FromRgb(255, 59, 92); 
+                        iconGlow.Color = BrushAccentRed.Color; 
                         iconGlow.Opacity = 0.6; 
                     }
                     
