@@ -20,7 +20,7 @@ namespace TorlaVan
             // ثبت هندلر خروج پروسه در صورت Force Quit یا Task Manager End Task
             AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
 
-            // ۸. هندل کردن خطاهای سیستمی (Unhandled Exceptions)
+            // هندل کردن خطاهای سیستمی (Unhandled Exceptions)
             AppDomain.CurrentDomain.UnhandledException += (s, args) =>
             {
                 if (args.ExceptionObject is Exception ex)
